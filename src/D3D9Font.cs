@@ -29,6 +29,55 @@ namespace Rendering
             this.Reset(_pDevice);
         }
 
+        public virtual unsafe void Reset(IDirect3DDevice9* device)
+        {
+            Finalizing();
+
+            _pDevice = device;
+            _fontDesc = (_D3DXFONT_DESCW*)Marshal.AllocHGlobal(sizeof(_D3DXFONT_DESCW));
+            *_fontDesc = new _D3DXFONT_DESCW();
+
+            using (var font = new System.Drawing.Font(_fontfamily, _size, _style))
+                _fontDesc->Height = font.Height;
+            _fontDesc->Weight = (_style & System.Drawing.FontStyle.Bold) != 0 ? 700u : 400u;
+            _fontDesc->Italic = (_style & System.Drawing.FontStyle.Italic) != 0 ? 1 : 0;
+            for (int i = 0; i < _fontfamily.Length && i < 31; i++)
+                _fontDesc->FaceName[i] = _fontfamily[i];
+
+            ID3DXFont* pFont;
+            if (Module1.D3DXCreateFontIndirectW(device, _fontDesc, &pFont) < 0)
+                throw new Exception("failed to create font.");
+
+            _font = pFont;
+            _font->GetDescW(_fontDesc);
+            _height = _fontDesc->Height;
+        }
+
+        void Disposing()
+        {
+            Finalizing();
+        }
+
+        unsafe void Finalizing()
+        {
+            if (_font != null)
+            {
+                _font->Release();
+                _font = null;
+            }
+
+            if (_fontDesc != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)_fontDesc);
+                _fontDesc = null;
+            }
+        }
+
+        ~D3D9Font()
+        {
+            Dispose(false);
+        }
+
         public virtual unsafe ID3DXFont* Font
         {
             get { return _font; }

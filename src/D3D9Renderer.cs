@@ -85,6 +85,128 @@ namespace Rendering
         List<IFont> _fontList = null;
         List<IEffect> _effectList = null;
 
+        unsafe IDirect3DSurface9* _pBackBuffer = null;
+        IRendertarget _rendertarget = null;
+
+        /// <summary>
+        /// A vertex of the format XYZ | DIFFUSE | TEX1.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Vertex
+        {
+            public float X, Y, Z;
+            public uint Color;
+            public float U, V;
+
+            public Vertex(float x, float y, uint color, float u, float v)
+            {
+                X = x; Y = y; Z = 0; Color = color; U = u; V = v;
+            }
+        }
+
+        public unsafe D3D9Renderer(IntPtr windowHandle, Size size)
+        {
+            if (TEXTURE_LIST == null)
+                TEXTURE_LIST = new List<ITexture>();
+
+            _fontList = new List<IFont>();
+            _effectList = new List<IEffect>();
+
+            _pd3d9 = Module1.Direct3DCreate9(32);
+            if (_pd3d9 == null)
+                throw new Exception("failed to create direct3d.");
+
+            _D3DCAPS9 caps;
+            _pd3d9->GetDeviceCaps(0, 1, &caps);
+
+            CAPS_DYNAMICTEXTURES = (caps.Caps2 & 0x20000000) != 0;
+            CAPS_MAX_TEXTURE_WIDTH = (int)caps.MaxTextureWidth;
+            CAPS_MAX_TEXTURE_HEIGHT = (int)caps.MaxTextureHeight;
+            CAPS_PIXEL_PS_VERSION = (int)((caps.PixelShaderVersion >> 8) & 0xFF);
+            CAPS_PIXEL_VS_VERSION = (int)((caps.VertexShaderVersion >> 8) & 0xFF);
+
+            if (size.Width == 0 || size.Height == 0)
+                size = new Size(1, 1);
+
+            _pd3dpp = (_D3DPRESENT_PARAMETERS_*)Marshal.AllocHGlobal(sizeof(_D3DPRESENT_PARAMETERS_));
+            *_pd3dpp = new _D3DPRESENT_PARAMETERS_();
+            _pd3dpp->Windowed = 1;
+            _pd3dpp->SwapEffect = 1;
+            _pd3dpp->hDeviceWindow = windowHandle.ToPointer();
+            _pd3dpp->BackBufferWidth = (uint)size.Width;
+            _pd3dpp->BackBufferHeight = (uint)size.Height;
+
+            IDirect3DDevice9* device;
+            // D3DADAPTER_DEFAULT, D3DDEVTYPE_HAL, D3DCREATE_HARDWARE_VERTEXPROCESSING
+            if (_pd3d9->CreateDevice(0, 1, windowHandle.ToPointer(), 0x40, _pd3dpp, &device) < 0)
+                throw new Exception("failed to create device.");
+
+            _pDevice = device;
+            SetupDevice();
+            _deviceValid = true;
+            Rotation = 0;
+        }
+
+        ~D3D9Renderer()
+        {
+            Dispose(false);
+        }
+
+        unsafe void SetupDevice()
+        {
+            _modelMatrix = Matrix4.Identity;
+            _viewMatrix = Matrix4.Identity;
+            _projMatrix = Matrix4.OrthoOffCenterLH(0, _pd3dpp->BackBufferWidth, _pd3dpp->BackBufferHeight, 0, 0, 1);
+            _worldViewProj = _modelMatrix * _viewMatrix * _projMatrix;
+
+            // D3DTS_WORLD, D3DTS_VIEW, D3DTS_PROJECTION
+            fixed (float* m = _modelMatrix.M) _pDevice->SetTransform(256, m);
+            fixed (float* m = _viewMatrix.M) _pDevice->SetTransform(2, m);
+            fixed (float* m = _projMatrix.M) _pDevice->SetTransform(3, m);
+
+            // D3DRS_LIGHTING off, D3DRS_CULLMODE D3DCULL_NONE
+            _pDevice->SetRenderState(137, 0);
+            _pDevice->SetRenderState(22, 1);
+            _pDevice->SetFVF(0x142);
+
+            IDirect3DSurface9* backBuffer;
+            _pDevice->GetRenderTarget(0, &backBuffer);
+            _pBackBuffer = backBuffer;
+            _rendertarget = null;
+            _lastTexture = null;
+        }
+
+        public virtual unsafe void Reset()
+        {
+            foreach (D3D9Font font in _fontList)
+                if (font.Font != null)
+                    font.Font->OnLostDevice();
+
+            foreach (D3D9Effect effect in _effectList)
+                if (!effect.IsDisposed)
+                    effect.Internal->OnLostDevice();
+
+            if (_pBackBuffer != null)
+            {
+                _pBackBuffer->Release();
+                _pBackBuffer = null;
+            }
+
+            _deviceValid = _pDevice->Reset(_pd3dpp) >= 0;
+            if (!_deviceValid)
+                return;
+
+            foreach (D3D9Font font in _fontList)
+                if (font.Font != null)
+                    font.Reset(_pDevice);
+
+            foreach (D3D9Effect effect in _effectList)
+                if (!effect.IsDisposed)
+                    effect.Internal->OnResetDevice();
+
+            SetupDevice();
+        }
+
         /// <summary>
         /// Empties the tracking lists without disposing the items in them, then runs Finalizing.
         /// </summary>
@@ -102,6 +224,35 @@ namespace Rendering
                 _effectList.Clear();
 
             Finalizing();
+        }
+
+        unsafe void Finalizing()
+        {
+            if (_pBackBuffer != null)
+            {
+                _pBackBuffer->Release();
+                _pBackBuffer = null;
+            }
+
+            if (_pDevice != null)
+            {
+                _pDevice->Release();
+                _pDevice = null;
+            }
+
+            if (_pd3d9 != null)
+            {
+                _pd3d9->Release();
+                _pd3d9 = null;
+            }
+
+            if (_pd3dpp != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)_pd3dpp);
+                _pd3dpp = null;
+            }
+
+            _deviceValid = false;
         }
 
         public virtual unsafe void NotifyResize(Size size)
@@ -225,6 +376,34 @@ namespace Rendering
             return effect;
         }
 
+        public virtual unsafe IRendertarget CreateRendertarget(int width, int height)
+        {
+            return new D3D9Rendertarget(_pDevice, width, height);
+        }
+
+        public virtual unsafe void Clear()
+        {
+            if (!_deviceValid)
+                return;
+
+            _pDevice->Clear(0, null, 1, _clsColor, 1.0f, 0);
+            _pDevice->BeginScene();
+        }
+
+        /// <summary>
+        /// Ends the scene and shows it. A failed Present leaves the device invalid.
+        /// </summary>
+        public virtual unsafe void Present()
+        {
+            if (!_deviceValid)
+                return;
+
+            _pDevice->EndScene();
+
+            if (_pDevice->Present(null, null, null, null) < 0)
+                _deviceValid = false;
+        }
+
         public virtual void DrawRectangle(RectangleF rect)
         {
             if (!_deviceValid)
@@ -247,18 +426,114 @@ namespace Rendering
 
         public virtual void DrawTexture(ITexture tex, float x,float y,float rotation,float sx,float sy)
         {
-            // Scaling must be set before Rotation because the Rotation setter bakes the current
-            // scale into _ix, _iy, _jx and _jy. Both values stay in effect after this call.
+            // Both values stay in effect after this call.
             Scaling = new SizeF(sx, sy);
             Rotation = rotation;
 
             this.DrawTexture(tex, x, y);
         }
 
+        public virtual unsafe void DrawTexture(ITexture tex, float x, float y)
+        {
+            if (!_deviceValid)
+                return;
+
+            var texture = (D3D9Texture)tex;
+            if (tex != _lastTexture)
+            {
+                _pDevice->SetTexture(0, texture.Internal);
+                _lastTexture = tex;
+            }
+
+            float w = tex.Size.Width;
+            float hgt = tex.Size.Height;
+            var h = tex.Handle;
+
+            Vertex* v = stackalloc Vertex[4];
+            v[0] = Corner(x, y, -h.X, -h.Y, 0, 0);
+            v[1] = Corner(x, y, w - h.X, -h.Y, texture._u1, 0);
+            v[2] = Corner(x, y, w - h.X, hgt - h.Y, texture._u1, texture._v1);
+            v[3] = Corner(x, y, -h.X, hgt - h.Y, 0, texture._v1);
+
+            DrawQuad(v);
+        }
+
+        Vertex Corner(float x, float y, float px, float py, float u, float v)
+        {
+            return new Vertex(x + _originX + px * _ix + py * _iy, y + _originY + px * _jx + py * _jy, _d3dColor, u, v);
+        }
+
+        /// <summary>
+        /// Draws a quad LineWidth wide from (x1, y1) to (x2, y2), moved by Origin minus Handle.
+        /// </summary>
+        public virtual unsafe void DrawLine(float x1, float y1, float x2, float y2)
+        {
+            if (!_deviceValid)
+                return;
+
+            if (_lastTexture != null)
+            {
+                _pDevice->SetTexture(0, null);
+                _lastTexture = null;
+            }
+
+            float dx = x2 - x1, dy = y2 - y1;
+            float scale = _lineWidth * 0.5f / (float)Math.Sqrt(dx * dx + dy * dy);
+            float nx = -dy * scale, ny = dx * scale;
+            float ox = _originX - _handleX, oy = _originY - _handleY;
+
+            Vertex* v = stackalloc Vertex[4];
+            v[0] = new Vertex(x1 + ox + nx, y1 + oy + ny, _d3dColor, 0, 0);
+            v[1] = new Vertex(x2 + ox + nx, y2 + oy + ny, _d3dColor, 0, 0);
+            v[2] = new Vertex(x2 + ox - nx, y2 + oy - ny, _d3dColor, 0, 0);
+            v[3] = new Vertex(x1 + ox - nx, y1 + oy - ny, _d3dColor, 0, 0);
+
+            DrawQuad(v);
+        }
+
+        unsafe void DrawQuad(Vertex* v)
+        {
+            var effect = _currentEffect as D3D9Effect;
+            var technique = effect == null ? null : (D3D9EffectTechnique)effect.CurrentTechnique;
+
+            // D3DPT_TRIANGLEFAN
+            if (technique == null)
+            {
+                _pDevice->DrawPrimitiveUP(6, 2, v, (uint)sizeof(Vertex));
+                return;
+            }
+
+            uint passes;
+            effect.Internal->SetTechnique(technique.Handle);
+            effect.Internal->Begin(&passes, 0);
+            for (uint i = 0; i < passes; i++)
+            {
+                effect.Internal->BeginPass(i);
+                _pDevice->DrawPrimitiveUP(6, 2, v, (uint)sizeof(Vertex));
+                effect.Internal->EndPass();
+            }
+            effect.Internal->End();
+        }
+
         public virtual IEffect Effect
         {
             get { return _currentEffect; }
             set { _currentEffect = value; }
+        }
+
+        /// <summary>
+        /// The target drawn to; null is the back buffer.
+        /// </summary>
+        public virtual unsafe IRendertarget Rendertarget
+        {
+            get { return _rendertarget; }
+            set
+            {
+                var surface = value == null ? _pBackBuffer : ((D3D9Rendertarget)value).InternalSurface;
+                if (_pDevice->SetRenderTarget(0, surface) < 0)
+                    throw new Exception("failed to set render target.");
+                _rendertarget = value;
+            }
         }
 
         public virtual Color ClearColor
@@ -301,12 +576,12 @@ namespace Rendering
                 SizeF b = new SizeF(_scaleX, _scaleY);
                 return b;
             }
-            // Changing the scale does not update the rotated axes. Set Rotation again afterwards
-            // for the new scale to reach them.
+            // The rotated axes are built again with the new scale.
             set
             {
                 _scaleX = value.Width;
                 _scaleY = value.Height;
+                Rotation = _rotation;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 namespace Rendering
@@ -49,7 +50,7 @@ namespace Rendering
             }
             else if (flags == eTextureFlags.RenderTarget)
             {
-                _pool = eTexturePool.SystemMemory;
+                _pool = eTexturePool.Default;
                 _usage = eTextureUsage.RenderTarget;
             }
             else
@@ -139,8 +140,8 @@ namespace Rendering
 
         public virtual bool AutoMidHandle
         {
-            // The midpoint comes from the size at the moment of setting and is not recomputed if
-            // the content is later resized. Setting false keeps the current handle.
+            // While set, the handle stays on the midpoint, also when the content is resized.
+            // Setting false keeps the current handle.
             set
             {
                 _midHandle = value;
@@ -151,6 +152,70 @@ namespace Rendering
                     _handle = pt;
                 }
             }
+        }
+
+        unsafe void CreateInternal(Size size, _D3DFORMAT format, eTexturePool pool, eTextureUsage usage)
+        {
+            Finalizing();
+
+            UpdateInternalSize(size.Width, size.Height);
+
+            IDirect3DTexture9* texture;
+            if (_pDevice->CreateTexture((uint)_internalSize.Width, (uint)_internalSize.Height, 1, (uint)usage, format, (uint)pool, &texture, null) < 0)
+                throw new Exception("failed to create texture.");
+
+            _pTexture = texture;
+            _imgSize = size;
+
+            if (_midHandle)
+                _handle = new PointF(size.Width * 0.5f, size.Height * 0.5f);
+        }
+
+        unsafe void CopyToTexture(Bitmap bmp)
+        {
+            var data = bmp.LockBits(new Rectangle(Point.Empty, bmp.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try
+            {
+                CopyToTexture(data.Scan0.ToPointer(), (uint)data.Stride);
+            }
+            finally
+            {
+                bmp.UnlockBits(data);
+            }
+        }
+
+        unsafe void CopyToTexture(void* pData, uint stride)
+        {
+            _D3DLOCKED_RECT rect;
+            if (_pTexture->LockRect(0, &rect, null, 0) < 0)
+                throw new Exception("failed to lock texture.");
+
+            for (int y = 0; y < _imgSize.Height; y++)
+                Buffer.MemoryCopy((byte*)pData + y * stride, (byte*)rect.pBits + y * rect.Pitch, rect.Pitch, _imgSize.Width * 4);
+
+            _pTexture->UnlockRect(0);
+        }
+
+        void Disposing()
+        {
+            if (D3D9Renderer.TEXTURE_LIST != null)
+                D3D9Renderer.TEXTURE_LIST.Remove(this);
+
+            Finalizing();
+        }
+
+        unsafe void Finalizing()
+        {
+            if (_pTexture != null)
+            {
+                _pTexture->Release();
+                _pTexture = null;
+            }
+        }
+
+        ~D3D9Texture()
+        {
+            Dispose(false);
         }
 
         public unsafe void DeleteTempBuffer(void* pData)
