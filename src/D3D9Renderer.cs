@@ -91,7 +91,6 @@ namespace Rendering
         /// <summary>
         /// A vertex of the format XYZ | DIFFUSE | TEX1.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
         public struct Vertex
         {
             public float X, Y, Z;
