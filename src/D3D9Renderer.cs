@@ -296,7 +296,8 @@ namespace Rendering
                 throw new Exception("failed to load image.");
             }
 
-            return CreateTexture(bmp, automidhandle);
+            using (bmp)
+                return CreateTexture(bmp, automidhandle);
         }
 
         public virtual ITexture LoadTexture(Type type, string filename, [MarshalAs(UnmanagedType.U1)]bool automidhandle)
@@ -312,7 +313,8 @@ namespace Rendering
                 throw new Exception("failed to load image.");
             }
 
-            return CreateTexture(bmp, automidhandle);
+            using (bmp)
+                return CreateTexture(bmp, automidhandle);
         }
 
         public virtual unsafe ITexture CreateTexture(int width, int height, eTextureFlags flags)
