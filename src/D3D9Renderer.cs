@@ -214,12 +214,10 @@ namespace Rendering
             if (TEXTURE_LIST != null && TEXTURE_LIST.Count > 0)
                 TEXTURE_LIST.Clear();
 
-            var fonts = _fontList;
-            if (fonts != null && fonts.Count > 0)
+            if (_fontList != null && _fontList.Count > 0)
                 _fontList.Clear();
             
-            var effects = _effectList;
-            if (effects != null && effects.Count > 0)
+            if (_effectList != null && _effectList.Count > 0)
                 _effectList.Clear();
 
             Finalizing();
@@ -410,14 +408,12 @@ namespace Rendering
             if (!_deviceValid)
                 return;
 
-            var v = new RectangleF(rect.X, rect.Y, rect.Width, rect.Height);
-
             // Edges run clockwise from the top-left corner, and each is drawn with the current
             // line state.
-            DrawLine(v.Left, v.Top, v.Right, v.Top);
-            DrawLine(v.Right, v.Top, v.Right, v.Bottom);
-            DrawLine(v.Right, v.Bottom, v.Left, v.Bottom);
-            DrawLine(v.Left, v.Bottom, v.Left, v.Top);
+            DrawLine(rect.Left, rect.Top, rect.Right, rect.Top);
+            DrawLine(rect.Right, rect.Top, rect.Right, rect.Bottom);
+            DrawLine(rect.Right, rect.Bottom, rect.Left, rect.Bottom);
+            DrawLine(rect.Left, rect.Bottom, rect.Left, rect.Top);
         }
 
         public virtual void DrawLine(PointF p1, PointF p2)
@@ -545,9 +541,7 @@ namespace Rendering
                 _clearColor = value;
                 // Packs the colour as 0xAARRGGBB with alpha always 0xFF, ignoring the colour's own
                 // alpha. Example: R=10, G=20, B=30 gives 0xFF0A141E.
-                _clsColor = (uint)(
-                    (value.B)
-                    | ((uint)((value.G) | ((uint)(((value.R) | (~(uint)(255u)))) << 8)) << 8));
+                _clsColor = value.B | (value.G | (value.R | ~255u) << 8) << 8;
             }
         }
 
@@ -574,8 +568,7 @@ namespace Rendering
         {
             get
             {
-                SizeF b = new SizeF(_scaleX, _scaleY);
-                return b;
+                return new SizeF(_scaleX, _scaleY);
             }
             // The rotated axes are built again with the new scale.
             set
@@ -598,13 +591,13 @@ namespace Rendering
 
                 double t = value * (Math.PI / 180);
 
-                fs = (float)(Math.Sin(t));
-                fc = (float)(Math.Cos(t));
+                fs = (float)Math.Sin(t);
+                fc = (float)Math.Cos(t);
 
-                _ix = (float)((float)(_scaleX) * (float)(fc));
-                _iy = (float)((float)(_scaleY) * (float)(-fs));
-                _jx = (float)((float)(_scaleX) * (float)(fs));
-                _jy = (float)((float)(_scaleY) * (float)(fc));
+                _ix = _scaleX * fc;
+                _iy = _scaleY * -fs;
+                _jx = _scaleX * fs;
+                _jy = _scaleY * fc;
             }
             get { return _rotation; }
         }

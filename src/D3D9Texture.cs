@@ -148,8 +148,7 @@ namespace Rendering
 
                 if (value)
                 {
-                    var pt = new PointF(_imgSize.Width * 0.5f, _imgSize.Height * 0.5f);
-                    _handle = pt;
+                    _handle = new PointF(_imgSize.Width * 0.5f, _imgSize.Height * 0.5f);
                 }
             }
         }
