@@ -322,11 +322,11 @@ namespace Rendering
             if (!_deviceValid)
                 return null;
 
-            var _tex = new D3D9Texture(_pDevice, width, height, flags);
+            var texture = new D3D9Texture(_pDevice, width, height, flags);
 
-            TEXTURE_LIST.Add(_tex);
+            TEXTURE_LIST.Add(texture);
 
-            return _tex;
+            return texture;
         }
 
         public virtual unsafe ITexture CreateTexture(int width, int height, [MarshalAs(UnmanagedType.U1)]bool automidhandle)
@@ -334,15 +334,15 @@ namespace Rendering
             if (!_deviceValid)
                 return null;
 
-            var _tex = new D3D9Texture(_pDevice, width, height);
+            var texture = new D3D9Texture(_pDevice, width, height);
 
-            TEXTURE_LIST.Add(_tex);
+            TEXTURE_LIST.Add(texture);
 
             // Set after construction so the midpoint uses the size of the created texture.
             if (automidhandle)
-                _tex.AutoMidHandle = true;
+                texture.AutoMidHandle = true;
 
-            return _tex;
+            return texture;
         }
 
         public virtual unsafe ITexture CreateTexture(Bitmap bmp, [MarshalAs(UnmanagedType.U1)] bool automidhandle)
@@ -350,14 +350,14 @@ namespace Rendering
             if (!_deviceValid)
                 return null;
 
-            var _tex = new D3D9Texture(_pDevice, bmp);
+            var texture = new D3D9Texture(_pDevice, bmp);
 
-            TEXTURE_LIST.Add(_tex);
+            TEXTURE_LIST.Add(texture);
 
             if(automidhandle)
-                _tex.AutoMidHandle = true;
+                texture.AutoMidHandle = true;
 
-            return _tex;
+            return texture;
         }
 
         public virtual unsafe ITexture3D CreateTexture3D(int width, int height, int depth)
