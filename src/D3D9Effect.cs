@@ -25,7 +25,7 @@ namespace Rendering
 
             ID3DXEffect* effect;
             fixed (char* file = filename)
-                if (Module1.D3DXCreateEffectFromFileW(_pDevice, file, null, null, 0, null, &effect, null) < 0)
+                if (NativeMethods.D3DXCreateEffectFromFileW(_pDevice, file, null, null, 0, null, &effect, null) < 0)
                     throw new Exception("failed to load effect.");
 
             _effect = effect;

@@ -45,7 +45,7 @@ namespace Rendering
                 _fontDesc->FaceName[i] = _fontfamily[i];
 
             ID3DXFont* pFont;
-            if (Module1.D3DXCreateFontIndirectW(device, _fontDesc, &pFont) < 0)
+            if (NativeMethods.D3DXCreateFontIndirectW(device, _fontDesc, &pFont) < 0)
                 throw new Exception("failed to create font.");
 
             _font = pFont;

@@ -111,7 +111,7 @@ namespace Rendering
             _fontList = new List<IFont>();
             _effectList = new List<IEffect>();
 
-            _pd3d9 = Module1.Direct3DCreate9(32);
+            _pd3d9 = NativeMethods.Direct3DCreate9(32);
             if (_pd3d9 == null)
                 throw new Exception("failed to create direct3d.");
 

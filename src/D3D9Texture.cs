@@ -219,7 +219,7 @@ namespace Rendering
 
         public unsafe void DeleteTempBuffer(void* pData)
         {
-            Module1.delete(pData);
+            NativeMethods.delete(pData);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ public unsafe struct _D3DXTECHNIQUE_DESC { public sbyte* Name; public uint Passe
 
 public unsafe struct _D3DXPARAMETER_DESC { public sbyte* Name; }
 
-public static unsafe class Module1
+public static unsafe class NativeMethods
 {
     public const int D3DERR_INVALIDCALL = unchecked((int)0x8876086C);
     public const int D3DERR_DEVICELOST = unchecked((int)0x88760868);
@@ -90,7 +90,7 @@ public unsafe struct IDirect3D9
     public int GetDeviceCaps(uint adapter, uint deviceType, _D3DCAPS9* caps)
     {
         caps->Caps2 = 0x20000000; // D3DCAPS2_DYNAMICTEXTURES
-        caps->MaxTextureWidth = caps->MaxTextureHeight = Module1.MaxTextureSize;
+        caps->MaxTextureWidth = caps->MaxTextureHeight = NativeMethods.MaxTextureSize;
         caps->VertexShaderVersion = 0xFFFE0300;
         caps->PixelShaderVersion = 0xFFFF0300;
         return 0;
@@ -99,12 +99,12 @@ public unsafe struct IDirect3D9
     public int CreateDevice(uint adapter, uint deviceType, void* focusWindow, uint flags, _D3DPRESENT_PARAMETERS_* pp, IDirect3DDevice9** device)
     {
         if (pp->hDeviceWindow == null && focusWindow == null)
-            return Module1.D3DERR_INVALIDCALL;
-        *device = Module1.New<IDirect3DDevice9>();
+            return NativeMethods.D3DERR_INVALIDCALL;
+        *device = NativeMethods.New<IDirect3DDevice9>();
         return (*device)->Reset(pp);
     }
 
-    public uint Release() { fixed (IDirect3D9* self = &this) Module1.delete(self); return 0; }
+    public uint Release() { fixed (IDirect3D9* self = &this) NativeMethods.delete(self); return 0; }
 }
 
 public unsafe struct IDirect3DDevice9
@@ -136,7 +136,7 @@ public unsafe struct IDirect3DDevice9
 
     public int Present(void* sourceRect, void* destRect, void* destWindow, void* dirtyRegion)
     {
-        return Control.FromHandle((IntPtr)Window) == null ? Module1.D3DERR_DEVICELOST : 0;
+        return Control.FromHandle((IntPtr)Window) == null ? NativeMethods.D3DERR_DEVICELOST : 0;
     }
 
     public int SetTransform(uint state, float* matrix) { return 0; }
@@ -153,7 +153,7 @@ public unsafe struct IDirect3DDevice9
     public int SetRenderTarget(uint index, IDirect3DSurface9* surface)
     {
         if (surface == null)
-            return Module1.D3DERR_INVALIDCALL;
+            return NativeMethods.D3DERR_INVALIDCALL;
         RenderTarget = surface;
         return 0;
     }
@@ -170,10 +170,10 @@ public unsafe struct IDirect3DDevice9
     public int CreateTexture(uint width, uint height, uint levels, uint usage, _D3DFORMAT format, uint pool, IDirect3DTexture9** texture, void* shared)
     {
         // D3DUSAGE_RENDERTARGET only in D3DPOOL_DEFAULT, D3DUSAGE_DYNAMIC never in D3DPOOL_MANAGED.
-        if (width == 0 || height == 0 || width > Module1.MaxTextureSize || height > Module1.MaxTextureSize
+        if (width == 0 || height == 0 || width > NativeMethods.MaxTextureSize || height > NativeMethods.MaxTextureSize
             || (usage & 1) != 0 && pool != 0 || (usage & 0x200) != 0 && pool == 1)
-            return Module1.D3DERR_INVALIDCALL;
-        var t = *texture = Module1.New<IDirect3DTexture9>();
+            return NativeMethods.D3DERR_INVALIDCALL;
+        var t = *texture = NativeMethods.New<IDirect3DTexture9>();
         t->Usage = usage;
         t->Pool = pool;
         t->Surface.Width = width;
@@ -186,15 +186,15 @@ public unsafe struct IDirect3DDevice9
     public int CreateVolumeTexture(uint width, uint height, uint depth, uint levels, uint usage, _D3DFORMAT format, uint pool, IDirect3DVolumeTexture9** texture, void* shared)
     {
         if (width == 0 || height == 0 || depth == 0)
-            return Module1.D3DERR_INVALIDCALL;
-        *texture = Module1.New<IDirect3DVolumeTexture9>();
+            return NativeMethods.D3DERR_INVALIDCALL;
+        *texture = NativeMethods.New<IDirect3DVolumeTexture9>();
         (*texture)->Width = width;
         (*texture)->Height = height;
         (*texture)->Depth = depth;
         return 0;
     }
 
-    public uint Release() { fixed (IDirect3DDevice9* self = &this) Module1.delete(self); return 0; }
+    public uint Release() { fixed (IDirect3DDevice9* self = &this) NativeMethods.delete(self); return 0; }
 }
 
 // A texture's level-0 surface, or the back buffer; its owner frees it.
@@ -231,8 +231,8 @@ public unsafe struct IDirect3DTexture9
 
     public uint Release()
     {
-        Module1.delete(Pixels);
-        fixed (IDirect3DTexture9* self = &this) Module1.delete(self);
+        NativeMethods.delete(Pixels);
+        fixed (IDirect3DTexture9* self = &this) NativeMethods.delete(self);
         return 0;
     }
 }
@@ -241,7 +241,7 @@ public unsafe struct IDirect3DVolumeTexture9
 {
     public uint Width, Height, Depth;
 
-    public uint Release() { fixed (IDirect3DVolumeTexture9* self = &this) Module1.delete(self); return 0; }
+    public uint Release() { fixed (IDirect3DVolumeTexture9* self = &this) NativeMethods.delete(self); return 0; }
 }
 
 public unsafe struct ID3DXFont
@@ -253,7 +253,7 @@ public unsafe struct ID3DXFont
 
     public int OnLostDevice() { Lost = true; return 0; }
 
-    public uint Release() { fixed (ID3DXFont* self = &this) Module1.delete(self); return 0; }
+    public uint Release() { fixed (ID3DXFont* self = &this) NativeMethods.delete(self); return 0; }
 }
 
 // What D3DXCreateEffectFromFileW read from the .fx text: names as ANSI strings.
@@ -315,7 +315,7 @@ public unsafe struct ID3DXEffect
         foreach (var name in Text.Techniques) Marshal.FreeHGlobal(name);
         foreach (var name in Text.Parameters) Marshal.FreeHGlobal(name);
         handle.Free();
-        fixed (ID3DXEffect* self = &this) Module1.delete(self);
+        fixed (ID3DXEffect* self = &this) NativeMethods.delete(self);
         return 0;
     }
 }
